@@ -52,7 +52,7 @@ namespace MenuUninstaller
                     }
 
                     // A path containing spaces may arrive split into several arguments. They are
-                    // rejoined with single spaces, and GetFullPath then drops the trailing space.
+                    // rejoined with single spaces, and the trailing space is trimmed.
                     StringBuilder sb = new StringBuilder();
                     foreach (string arg in args)
                     {
@@ -61,7 +61,7 @@ namespace MenuUninstaller
                     }
 
                     // get path of selected software
-                    string shortcutpath = Path.GetFullPath(sb.ToString());
+                    string shortcutpath = Path.GetFullPath(sb.ToString().Trim());
 
                     // Position of the last backslash, used to cut the file name out of the path.
                     // It stays 0 when there is none.
