@@ -19,10 +19,10 @@ namespace MenuUninstaller.Tests
     public sealed class Harness : IDisposable
     {
         public const string Caption = "^LightSpeed Uninstaller$";
-        public static readonly string AppDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
-        public static readonly string Exe = Path.Combine(AppDir, "LightSpeedUninstaller.exe");
+        private static readonly string BuildDir = AppDomain.CurrentDomain.BaseDirectory;
 
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "uninstaller-test-" + Guid.NewGuid().ToString("N"));
+        public readonly string AppDir;
         public string Registry;
         public Process Process;
         private readonly StringBuilder output = new StringBuilder();
@@ -31,6 +31,11 @@ namespace MenuUninstaller.Tests
         {
             Registry = Path.Combine(Dir, "registry");
             Directory.CreateDirectory(Registry);
+            // a copy of the program that any user can read, with its own errorlog.txt
+            AppDir = Path.Combine(Dir, "app");
+            Directory.CreateDirectory(AppDir);
+            foreach (string file in new[] { "LightSpeedUninstaller.exe", "IWshRuntimeLibrary.dll", "System.Management.dll", "Lightning.ico" })
+                File.Copy(Path.Combine(BuildDir, file), Path.Combine(AppDir, file));
         }
 
         public string Output
@@ -113,8 +118,8 @@ namespace MenuUninstaller.Tests
         /// <summary>Starts the exe from the scratch folder, with stubs/ on PATH, as root or with the ids given.</summary>
         public void Start(string argument, string user = null)
         {
-            string stubs = Path.GetFullPath(Path.Combine(AppDir, "..", "..", "..", "..", "stubs"));
-            string command = "mono \"" + Exe + "\" \"" + argument + "\"";
+            string stubs = Path.GetFullPath(Path.Combine(BuildDir, "..", "..", "..", "..", "stubs"));
+            string command = "mono \"" + Path.Combine(AppDir, "LightSpeedUninstaller.exe") + "\" \"" + argument + "\"";
             ProcessStartInfo info = new ProcessStartInfo("setpriv", (user == null ? "" : "--reuid=" + user + " --regid=" + user + " --clear-groups ") + command)
             {
                 UseShellExecute = false,

@@ -15,8 +15,8 @@ namespace MenuUninstaller.Tests
                 foreach (string verb in new[] { RegistryHandler.RegMenuName, RegistryHandler.RegMenuNameAppRef })
                 {
                     Assert.Equal(new[] { "string", "Uninstall" }, h.ReadValue("ClassesRoot", verb, ""));
-                    Assert.Equal(new[] { "expand", Harness.AppDir + "\\Lightning.ico" }, h.ReadValue("ClassesRoot", verb, "Icon"));
-                    Assert.Equal(new[] { "string", Harness.AppDir + "\\LightSpeedUninstaller.exe %0" }, h.ReadValue("ClassesRoot", verb + "\\command", ""));
+                    Assert.Equal(new[] { "expand", h.AppDir + "\\Lightning.ico" }, h.ReadValue("ClassesRoot", verb, "Icon"));
+                    Assert.Equal(new[] { "string", h.AppDir + "\\LightSpeedUninstaller.exe %0" }, h.ReadValue("ClassesRoot", verb + "\\command", ""));
                 }
 
                 Assert.Equal(0, h.Run("-r"));
@@ -45,8 +45,6 @@ namespace MenuUninstaller.Tests
         {
             using (Harness h = new Harness())
             {
-                string log = Path.Combine(Harness.AppDir, "errorlog.txt");
-                File.Delete(log);
                 // a file where the store's folder should be
                 Directory.Delete(h.Registry);
                 File.WriteAllText(h.Registry, "");
@@ -54,7 +52,7 @@ namespace MenuUninstaller.Tests
                 h.Start("-i");
                 h.Answer("Return", "^OK$");
                 Assert.Equal(0, h.Exit());
-                string text = File.ReadAllText(log);
+                string text = File.ReadAllText(Path.Combine(h.AppDir, "errorlog.txt"));
                 Assert.Contains("Name : addCommandToMenu", text);
                 Assert.Contains("-----------", text);
             }
