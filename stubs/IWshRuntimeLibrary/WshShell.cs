@@ -9,7 +9,7 @@ using System.Text;
 
 namespace IWshRuntimeLibrary
 {
-    public enum WshExecStatus { WshRunning = 0, WshFinished = 1, WshFailed = 2 }
+    public enum WshExecStatus { WshRunning = 0, WshFinished = 1 }
 
     public interface IWshShortcut
     {

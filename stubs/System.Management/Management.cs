@@ -1,5 +1,5 @@
 // Stand-in for WMI (System.Management), with only the members that the program calls. The query
-// "select * from Win32_Process where Property='value'" is answered from /proc. System Restore has
+// "select * from Win32_Process where ParentProcessID='N'" is answered from /proc. System Restore has
 // nothing here: CreateRestorePoint only reports the restore point on standard error.
 using System.Collections.Generic;
 using System.IO;
@@ -29,7 +29,7 @@ namespace System.Management
         public IEnumerable<ManagementObject> Get()
         {
             Match match = Regex.Match(query.QueryString,
-                @"^\s*select\s+\*\s+from\s+Win32_Process(?:\s+where\s+(\w+)\s*=\s*'([^']*)')?\s*$", RegexOptions.IgnoreCase);
+                @"^select \* from Win32_Process where ParentProcessID='(\d+)'$", RegexOptions.IgnoreCase);
             if (!match.Success)
                 throw new NotSupportedException("Query not supported here: " + query.QueryString);
 
@@ -50,13 +50,12 @@ namespace System.Management
                 }
                 // after "pid (name)" come the state and the parent's id
                 string[] fields = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
-                ManagementObject process = new ManagementObject();
-                process["ProcessID"] = (uint)pid;
-                process["ParentProcessID"] = uint.Parse(fields[1]);
-                object value;
-                if (!match.Groups[1].Success ||
-                    (process.Properties.TryGetValue(match.Groups[1].Value, out value) && value.ToString() == match.Groups[2].Value))
+                if (fields[1] == match.Groups[1].Value)
+                {
+                    ManagementObject process = new ManagementObject();
+                    process["ProcessID"] = (uint)pid;
                     found.Add(process);
+                }
             }
             return found;
         }
@@ -64,12 +63,12 @@ namespace System.Management
 
     public class ManagementBaseObject
     {
-        internal readonly Dictionary<string, object> Properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, object> properties = new Dictionary<string, object>();
 
         public object this[string propertyName]
         {
-            get { return Properties[propertyName]; }
-            set { Properties[propertyName] = value; }
+            get { return properties[propertyName]; }
+            set { properties[propertyName] = value; }
         }
     }
 
@@ -88,23 +87,18 @@ namespace System.Management
     {
         public ManagementPath(string path)
         {
-            Path = path;
         }
-
-        public string Path { get; }
     }
 
     public class ObjectGetOptions
     {
     }
 
+    // Stands in for the SystemRestore class only.
     public class ManagementClass : ManagementObject
     {
-        private readonly ManagementPath path;
-
         public ManagementClass(ManagementScope scope, ManagementPath path, ObjectGetOptions options)
         {
-            this.path = path;
         }
 
         public ManagementBaseObject GetMethodParameters(string methodName)
@@ -114,8 +108,6 @@ namespace System.Management
 
         public ManagementBaseObject InvokeMethod(string methodName, ManagementBaseObject inParameters, object options)
         {
-            if (path.Path != "SystemRestore" || methodName != "CreateRestorePoint")
-                throw new NotSupportedException(path.Path + "." + methodName + " is not supported here");
             Console.Error.WriteLine("System Restore stand-in: restore point \"{0}\"", inParameters["Description"]);
             return new ManagementBaseObject();
         }
