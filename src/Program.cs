@@ -274,7 +274,7 @@ namespace MenuUninstaller
                 arg.Add(regkeyname);
                 arg.Add(workingDirectory);
                 // Position 5 is the working directory and position 3 the install location. The
-                // cleanup thread reads position 5 as the folder to delete.
+                // cleanup thread reads position 3 as the folder to delete.
                 thrdSpy.Start(arg);
 
             }
@@ -341,9 +341,9 @@ namespace MenuUninstaller
 
             string softwarename = arg[1].ToString();
             string regkeyname = arg[4].ToString();
-            // This is the shortcut's working directory (position 5), not the registry install
-            // location. That folder is what gets deleted recursively.
-            string installationPath = arg[5].ToString();
+            // The registry's install location (position 3), not the shortcut's working directory.
+            // That folder is what gets deleted recursively.
+            string installationPath = arg[3].ToString();
 
             DialogResult result = MessageBox.Show(string.Format("Would you like to continue to Deeper Uninstall for:\n {0}\n\n It might take a few minutes ?", softwarename),
                 "LightSpeed Uninstaller",

@@ -10,15 +10,16 @@ namespace MenuUninstaller.Tests
         {
             using (Harness h = new Harness())
             {
-                string folder = Path.Combine(h.Dir, "Foo Bar");
+                string folder = Path.Combine(h.Dir, "Foo Bar"), documents = Path.Combine(h.Dir, "Documents");
                 string ranWith = Path.Combine(h.Dir, "ran-with");
                 string uninstaller = Path.Combine(h.Dir, "uninstall.sh");
                 Directory.CreateDirectory(folder);
                 File.WriteAllText(uninstaller, "sleep 1\necho \"$@\" > '" + ranWith + "'\n");
+                Directory.CreateDirectory(documents);
                 h.Register("{AB12-CD34}", "DisplayName", "Foo Bar", "UninstallString", "/bin/sh " + uninstaller + " /S --keep", "InstallLocation", folder);
                 h.Register("Other", "DisplayName", "Other", "UninstallString", "/bin/true");
 
-                h.Start(h.Shortcut("Foo Bar", folder + "/foo.exe", folder));
+                h.Start(h.Shortcut("Foo Bar", folder + "/foo.exe", documents));
                 h.Answer("Return");
                 Assert.True(Harness.Shown(Harness.Caption, 30000));
                 Assert.True(File.Exists(ranWith), "the Deeper Uninstall dialog came before the uninstaller ended");
@@ -30,6 +31,7 @@ namespace MenuUninstaller.Tests
                 Assert.Equal("/S --keep", File.ReadAllText(ranWith).Trim());
                 Assert.False(Directory.Exists(folder));
                 string keys = Path.Combine(h.Registry, "LocalMachine", RegistryHandler.UninstallDir.Replace('\\', '/').ToLowerInvariant());
+                Assert.True(Directory.Exists(documents), "the shortcut's working directory was deleted");
                 Assert.False(Directory.Exists(Path.Combine(keys, "{ab12-cd34}")));
                 Assert.True(Directory.Exists(Path.Combine(keys, "other")));
             }
