@@ -105,6 +105,14 @@ namespace MenuUninstaller
                     // load uninstaller list
                     Dictionary<string, List<string>> regKeyList = RegistryHandler.BuildListIndex(RegistryHandler.searchType.SoftwareName);
 
+                    // Only a .lnk file can be read as a shortcut; for the other files the program
+                    // is chosen in Programs and Features.
+                    if (ext != ".lnk")
+                    {
+                        Process.Start("appwiz.cpl");
+                        return;
+                    }
+
                     IWshShortcut shortcut = (IWshShortcut)shell.CreateShortcut(shortcutpath);
 
                     // prepare uninstaller program string

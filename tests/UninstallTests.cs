@@ -70,6 +70,20 @@ namespace MenuUninstaller.Tests
         }
 
         [Fact]
+        public void AnInternetShortcutOpensProgramsAndFeatures()
+        {
+            using (Harness h = new Harness())
+            {
+                h.Register("foo", "DisplayName", "Foo Bar", "UninstallString", "/bin/true");
+                Directory.CreateDirectory(Path.Combine(h.Dir, "menu"));
+                File.WriteAllText(Path.Combine(h.Dir, "menu", "Foo Bar.url"), "[InternetShortcut]\r\nURL=http://localhost/\r\n");
+
+                Assert.Equal(0, h.Run("menu\\Foo Bar.url"));
+                Assert.Contains("appwiz.cpl stand-in", h.Output);
+            }
+        }
+
+        [Fact]
         public void NoToTheFirstDialogRunsNothing()
         {
             using (Harness h = new Harness())
