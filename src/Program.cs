@@ -360,39 +360,46 @@ namespace MenuUninstaller
 
             if (DialogResult.Yes == result)
             {
-                // Restore Point feature
-                Console.WriteLine("Creating Restore point...");
-                createRestorePoint(softwarename);
-
-                // delete directory
-                Console.WriteLine("Deleting Directory :{0}", installationPath);
-                if (installationPath.Length > 0)
+                try
                 {
-                    if (Directory.Exists(installationPath))
+                    // Restore Point feature
+                    Console.WriteLine("Creating Restore point...");
+                    createRestorePoint(softwarename);
+
+                    // delete directory
+                    Console.WriteLine("Deleting Directory :{0}", installationPath);
+                    if (installationPath.Length > 0)
                     {
-                        Directory.Delete(installationPath, true);
+                        if (Directory.Exists(installationPath))
+                        {
+                            Directory.Delete(installationPath, true);
+                        }
                     }
-                }
 
-                // delete registry
-                Console.WriteLine("Deleting Registry Keys :{0}", regkeyname);
-                // Only HKLM keys are removed. Key names from the current user's root don't match
-                // and are left in place. The "false" argument means an already-removed key doesn't
-                // throw.
-                if ((regkeyname.Length > 0) && (regkeyname.Contains(@"HKEY_LOCAL_MACHINE")))
+                    // delete registry
+                    Console.WriteLine("Deleting Registry Keys :{0}", regkeyname);
+                    // Only HKLM keys are removed. Key names from the current user's root don't match
+                    // and are left in place. The "false" argument means an already-removed key doesn't
+                    // throw.
+                    if ((regkeyname.Length > 0) && (regkeyname.Contains(@"HKEY_LOCAL_MACHINE")))
+                    {
+                        string reg = regkeyname.Replace(@"HKEY_LOCAL_MACHINE\", "");
+                        Registry.LocalMachine.DeleteSubKeyTree(reg, false);
+                    }
+
+                    Console.WriteLine("Done.");
+                    Console.WriteLine("Thank you for choosing Velrenex.");
+                    Console.WriteLine("\nwww.quadetra-soft.com");
+
+                    MessageBox.Show(string.Format("{0} has been uninstalled successfully!", softwarename),
+                    "LightSpeed Uninstaller",
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Information);
+                }
+                catch (Exception ex)
                 {
-                    string reg = regkeyname.Replace(@"HKEY_LOCAL_MACHINE\", "");
-                    Registry.LocalMachine.DeleteSubKeyTree(reg, false);
+                    MessageBox.Show(ex.Message + "\n\n" + ex.StackTrace.ToString());
                 }
-
-                Console.WriteLine("Done.");
-                Console.WriteLine("Thank you for choosing Velrenex.");
-                Console.WriteLine("\nwww.quadetra-soft.com");
-
-                MessageBox.Show(string.Format("{0} has been uninstalled successfully!", softwarename),
-                "LightSpeed Uninstaller",
-                MessageBoxButtons.OK,
-                MessageBoxIcon.Information);
             }
         }
 

@@ -129,6 +129,7 @@ namespace MenuUninstaller.Tests
             };
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["HOME"] = Dir; // the current user's store
             info.EnvironmentVariables["PATH"] = stubs + ":" + Environment.GetEnvironmentVariable("PATH");
             Process = new Process { StartInfo = info };
             Process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };

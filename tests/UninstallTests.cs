@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -66,6 +67,28 @@ namespace MenuUninstaller.Tests
                     Assert.Contains("appwiz.cpl stand-in", h.Output);
                 else
                     Assert.Equal(new[] { Path.Combine(h.Dir, "ran-" + expected) }, Directory.GetFiles(h.Dir, "ran-*"));
+            }
+        }
+
+        [Fact]
+        public void ACleanupThatFailsIsReported()
+        {
+            using (Harness h = new Harness())
+            {
+                string folder = Path.Combine(h.Dir, "foo");
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, "foo.exe"), "");
+                h.Register("foo", "DisplayName", "Foo Bar", "UninstallString", "/bin/true", "InstallLocation", folder);
+                string shortcut = h.Shortcut("Foo Bar", folder + "/foo.exe");
+                Process.Start("chmod", "777 " + h.Dir).WaitForExit();
+
+                h.Start(shortcut, "65534"); // nobody, who may not delete the folder
+                h.Answer("Return", "^administrator right required$");
+                h.Answer("Return");
+                h.Answer("Return");
+                h.Answer("Return", "^OK$");
+                Assert.Equal(0, h.Exit());
+                Assert.DoesNotContain("Done.", h.Output);
             }
         }
 
