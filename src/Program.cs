@@ -289,7 +289,7 @@ namespace MenuUninstaller
         }
 
         /// <summary>
-        /// Calls SystemRestore.CreateRestorePoint through WMI. Type 0 marks an application install
+        /// Calls SystemRestore.CreateRestorePoint through WMI. Type 1 marks an application uninstall
         /// and event 100 marks the start of a system change.
         /// </summary>
         public static void createRestorePoint(string softwarename)
@@ -304,7 +304,7 @@ namespace MenuUninstaller
                 ManagementBaseObject inParams = systemRestore.GetMethodParameters("CreateRestorePoint");
 
                 inParams["Description"] = "Uninstall " + softwarename + " - Restore Point";
-                inParams["RestorePointType"] = 0;
+                inParams["RestorePointType"] = 1;
                 inParams["EventType"] = 100;
 
                 systemRestore.InvokeMethod("CreateRestorePoint", inParams, null);
