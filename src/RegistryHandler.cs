@@ -46,12 +46,18 @@ namespace MenuUninstaller
 
             regKey = Registry.LocalMachine.OpenSubKey(UninstallDir, false);
             fillDictionary(regKey, type, ref list);
+            if (regKey != null)
+                regKey.Close();
 
             regKey = Registry.CurrentUser.OpenSubKey(UninstallDir, false);
             fillDictionary(regKey, type, ref list);
+            if (regKey != null)
+                regKey.Close();
 
             regKey = Registry.LocalMachine.OpenSubKey(UninstallDir64, false);
             fillDictionary(regKey, type, ref list);
+            if (regKey != null)
+                regKey.Close();
 
             return list;
         }
@@ -213,6 +219,8 @@ namespace MenuUninstaller
                     rk.Close();
                 if (cmd != null)
                     cmd.Close();
+                if (icon != null)
+                    icon.Close();
             }
         }
 
