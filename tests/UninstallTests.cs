@@ -15,8 +15,8 @@ namespace MenuUninstaller.Tests
                 string ranWith = Path.Combine(h.Dir, "ran-with");
                 string uninstaller = Path.Combine(h.Dir, "uninstall.sh");
                 Directory.CreateDirectory(folder);
-                File.WriteAllText(uninstaller, "sleep 1\necho \"$@\" > '" + ranWith + "'\n");
                 Directory.CreateDirectory(documents);
+                File.WriteAllText(uninstaller, "sleep 1\necho \"$@\" > '" + ranWith + "'\n");
                 h.Register("{AB12-CD34}", "DisplayName", "Foo Bar", "UninstallString", "/bin/sh " + uninstaller + " /S --keep", "InstallLocation", folder);
                 h.Register("Other", "DisplayName", "Other", "UninstallString", "/bin/true");
 
@@ -31,8 +31,8 @@ namespace MenuUninstaller.Tests
                 Assert.Contains("You have selected software Foo Bar for removal.", h.Output);
                 Assert.Equal("/S --keep", File.ReadAllText(ranWith).Trim());
                 Assert.False(Directory.Exists(folder));
-                string keys = Path.Combine(h.Registry, "LocalMachine", RegistryHandler.UninstallDir.Replace('\\', '/').ToLowerInvariant());
                 Assert.True(Directory.Exists(documents), "the shortcut's working directory was deleted");
+                string keys = Path.Combine(h.Registry, "LocalMachine", RegistryHandler.UninstallDir.Replace('\\', '/').ToLowerInvariant());
                 Assert.False(Directory.Exists(Path.Combine(keys, "{ab12-cd34}")));
                 Assert.True(Directory.Exists(Path.Combine(keys, "other")));
             }
