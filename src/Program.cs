@@ -273,9 +273,9 @@ namespace MenuUninstaller
                 // open original uninstaller
                 // fire and forget solution (the damn software may run silently..)
                 // anyways..
-                IWshExec IshExec = shell.Exec(uninstallString);
+                IWshExec wshExec = shell.Exec(uninstallString);
                 thrdSpy = new Thread(waitToProcessFinish);
-                arg.Add(IshExec);
+                arg.Add(wshExec);
                 arg.Add(softname);
                 arg.Add(uninstallString);
                 arg.Add(installationPath);
@@ -318,10 +318,10 @@ namespace MenuUninstaller
         private static void waitToProcessFinish(object data)
         {
             ArrayList arg = (ArrayList)data;
-            IWshExec IshExec = (IWshExec)arg[0];
+            IWshExec wshExec = (IWshExec)arg[0];
 
             // Polls until the uninstaller process ends.
-            while (IshExec.Status == WshExecStatus.WshRunning)
+            while (wshExec.Status == WshExecStatus.WshRunning)
             {
                 Application.DoEvents();
             }
@@ -329,7 +329,7 @@ namespace MenuUninstaller
             // Many uninstallers hand off to a child process and exit. The thread waits for the
             // first child found, if any, so cleanup doesn't start while that child is still
             // running. The 500 ms pauses give WMI and the child time to settle.
-            SelectQuery query = new SelectQuery("select * from Win32_Process where ParentProcessID='" + IshExec.ProcessID + "'");
+            SelectQuery query = new SelectQuery("select * from Win32_Process where ParentProcessID='" + wshExec.ProcessID + "'");
             ManagementObjectSearcher moSearcher = new ManagementObjectSearcher(query);
             //list all child processes
             if (moSearcher != null)
